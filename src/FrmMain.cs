@@ -10,6 +10,7 @@ using System.Windows.Forms;
 using PELDEBEX.Library.Version;
 using PELDEBEX.Utils.Common;
 using PELDEBEX.Utils.Zip;
+using static PELDEBEX.Deploy.AutoUpdate.AutoUpdateUtils;
 
 namespace PELDEBEX.Deploy.AutoUpdate
 {
@@ -420,6 +421,7 @@ namespace PELDEBEX.Deploy.AutoUpdate
             var duration = 10000;
             Thread.Sleep(duration);
             Application.Exit();
+            Environment.Exit(Environment.ExitCode);
         }
 
         private void DialogFinishOld()
