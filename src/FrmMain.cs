@@ -256,7 +256,7 @@ namespace PELDEBEX.Deploy.AutoUpdate
             using (var p = new Process())
             {
                 var sOutput = Path.Combine(tempFolder, "PELDEBEX.AuUpd.Cnt.exe");
-                var sArguments = Process.GetCurrentProcess().Id + " " + Environment.CurrentDirectory;
+                var sArguments = "-install " + Process.GetCurrentProcess().Id + " " + Environment.CurrentDirectory;
 
                 p.StartInfo = new ProcessStartInfo(sOutput, sArguments);
                 if (!p.Start())
@@ -302,8 +302,8 @@ namespace PELDEBEX.Deploy.AutoUpdate
 
             using (var p = new Process())
             {
-                var file = _arguments[2] + @"\PELDEBEX.AuUpd.Cnt.exe";
-                var argument = Process.GetCurrentProcess().Id + " " + Environment.CurrentDirectory;
+                var file = Path.Combine(_arguments[2], "PELDEBEX.AuUpd.Cnt.exe");
+                var argument = "-install2 " + Process.GetCurrentProcess().Id + " " + Environment.CurrentDirectory;
 
                 p.StartInfo = new ProcessStartInfo(file, argument);
                 if (!p.Start())
@@ -364,7 +364,7 @@ namespace PELDEBEX.Deploy.AutoUpdate
 
                 // And wait for process exited.
 
-                if (process.WaitForExit(timeout))
+                if (SpinWait.SpinUntil(() => process.HasExited, timeout))
                 {
                     // Exited.
                     return true;
@@ -384,7 +384,7 @@ namespace PELDEBEX.Deploy.AutoUpdate
 
                 process.Kill();
 
-                if (process.WaitForExit(60000))
+                if (SpinWait.SpinUntil(() => process.HasExited, 60000))
                 {
                     // Killed.
                     return true;
