@@ -420,7 +420,6 @@ namespace PELDEBEX.Deploy.AutoUpdate
         {
             var duration = 10000;
             Thread.Sleep(duration);
-            Application.Exit();
             Environment.Exit(Environment.ExitCode);
         }
 
