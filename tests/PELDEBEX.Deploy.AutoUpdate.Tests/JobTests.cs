@@ -50,7 +50,8 @@ namespace PELDEBEX.Deploy.AutoUpdate.Tests
 
             Start(install);
 
-            Until(() => File.ReadAllText(Path.Combine(install, "VersionInfo.xml")).Contains("<Version>1.1.0</Version>"));
+            var versionXml = Path.Combine(install, "VersionInfo.xml");
+            Until(() => File.Exists(versionXml) && File.ReadAllText(versionXml).Contains("<Version>1.1.0</Version>"));
             Until(() => !Running(install));
             Assert.Empty(Directory.GetFileSystemEntries(_temp));
         }
