@@ -37,8 +37,8 @@ namespace PELDEBEX.Deploy.AutoUpdate
             {
                 _autoUpdateConfiguration = new AutoUpdateConfiguration
                 {
-                    VersionXmlUrl = "http://updates.example/DPTY2/Downloads/VersionInfo.xml",
-                    PackageBaseUrl = "http://updates.example/DPTY2/Downloads/"
+                    VersionXmlUrl = "https://updates.example/DPTY2/Downloads/VersionInfo.xml",
+                    PackageBaseUrl = "https://updates.example/DPTY2/Downloads/"
                 };
             }
 

@@ -27,7 +27,7 @@ namespace PELDEBEX.Deploy.AutoUpdate.Tests
 
             cache.SetValue(null, null);
             Assert.Null(AutoUpdateUtils.GetAutoUpdateConfiguration().ProductBaseName);
-            Assert.Equal("http://updates.example/DPTY2/Downloads/", AutoUpdateUtils.GetAutoUpdateConfiguration().PackageBaseUrl);
+            Assert.Equal("https://updates.example/DPTY2/Downloads/", AutoUpdateUtils.GetAutoUpdateConfiguration().PackageBaseUrl);
 
             File.WriteAllText(AutoUpdateUtils.OLD_SETIUM_SERVER_ADDR,
                 "<AutoUpdateConfiguration><ProductBaseName>Demo</ProductBaseName><VersionXmlUrl>http://127.0.0.1:1/VersionInfo.xml</VersionXmlUrl>" +
