@@ -583,7 +583,7 @@ namespace PELDEBEX.Deploy.AutoUpdate
         private static string RegGetUninstallName(Guid code)
         {
             return string.Format(
-                @"SOFTWARE\Microsoft\Windows\CurrentVersion\Uninstall\{0}",
+                @"SOFTWARE\Microsoft\Windows\CurrentVersion\Uninstall\{0:B}",
                 code
             );
         }
@@ -591,8 +591,9 @@ namespace PELDEBEX.Deploy.AutoUpdate
         private static string RegGetProductCodeName(Guid code)
         {
             return string.Format(
-                @"Installer\UserData\S-1-5-18\Products\{0}\InstallProperties",
-                code
+                @"SOFTWARE\Microsoft\Windows\CurrentVersion\Installer\UserData\S-1-5-18\Products\{0}\InstallProperties",
+                // The packed product code: each byte of the GUID with its two hex digits swapped.
+                string.Concat(Array.ConvertAll(code.ToByteArray(), b => $"{b & 0xF:X}{b >> 4:X}"))
             );
         }
 

@@ -23,10 +23,9 @@ namespace PELDEBEX.Stubs.ProductInstaller
             {
                 var versionXml = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "VersionInfo.xml");
                 var version = XDocument.Load(versionXml).Root.Element("Version").Value;
-                var productCode = new Guid("{DCE9169D-EF81-46DB-A95E-06F4CF8966F5}");
-
+                // Windows Installer's key for product code {DCE9169D-EF81-46DB-A95E-06F4CF8966F5}, in its packed form.
                 using (var key = Registry.LocalMachine.CreateSubKey(
-                           string.Format(@"Installer\UserData\S-1-5-18\Products\{0}\InstallProperties", productCode)))
+                           @"SOFTWARE\Microsoft\Windows\CurrentVersion\Installer\UserData\S-1-5-18\Products\D9619ECD18FEBD649AE5604FFC98665F\InstallProperties"))
                 {
                     key.SetValue("DisplayName", version);
                 }
