@@ -401,7 +401,7 @@ namespace PELDEBEX.Deploy.AutoUpdate
 
         private string DownloadFile(string url)
         {
-            var wc = new WebClient();
+            using var wc = new WebClient();
 
             var file = Disk.GetTempFileNameWithFullPath(null, "new-setium-autoupdate-setium-client-");
             wc.DownloadFile(url, file);
