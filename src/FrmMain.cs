@@ -256,7 +256,7 @@ namespace PELDEBEX.Deploy.AutoUpdate
             using (var p = new Process())
             {
                 var sOutput = Path.Combine(tempFolder, "PELDEBEX.AuUpd.Cnt.exe");
-                var sArguments = "-install " + Process.GetCurrentProcess().Id + " " + Environment.CurrentDirectory;
+                var sArguments = "-install " + Process.GetCurrentProcess().Id + " \"" + Environment.CurrentDirectory + "\"";
 
                 p.StartInfo = new ProcessStartInfo(sOutput, sArguments);
                 if (!p.Start())
@@ -303,7 +303,7 @@ namespace PELDEBEX.Deploy.AutoUpdate
             using (var p = new Process())
             {
                 var file = Path.Combine(_arguments[2], "PELDEBEX.AuUpd.Cnt.exe");
-                var argument = "-install2 " + Process.GetCurrentProcess().Id + " " + Environment.CurrentDirectory;
+                var argument = "-install2 " + Process.GetCurrentProcess().Id + " \"" + Environment.CurrentDirectory + "\"";
 
                 p.StartInfo = new ProcessStartInfo(file, argument);
                 if (!p.Start())

@@ -18,7 +18,7 @@ namespace PELDEBEX.Deploy.AutoUpdate.Tests
     {
         private static readonly int Port = FreePort();
         private static readonly Lazy<string> Server = new(() => Layout("1.1.0"));
-        private readonly string _temp = NewFolder();
+        private readonly string _temp = Directory.CreateDirectory(Path.Combine(NewFolder(), "Temp Folder")).FullName;
         private readonly string _registry = NewFolder();
         private Process? _server;
 
@@ -97,11 +97,12 @@ namespace PELDEBEX.Deploy.AutoUpdate.Tests
         }
 
         /// <summary>
-        ///     A package of the server unpacked to a new folder, its VersionInfo.xml set to <paramref name="version" />.
+        ///     A package of the server unpacked to a new folder with a space in its name, its VersionInfo.xml set to
+        ///     <paramref name="version" />.
         /// </summary>
         private static string Unpack(string package, string version)
         {
-            var folder = NewFolder();
+            var folder = Path.Combine(NewFolder(), "Demo App");
             ZipFile.ExtractToDirectory(Path.Combine(Server.Value, package), folder);
             var versionXml = Path.Combine(folder, "VersionInfo.xml");
             File.WriteAllText(versionXml, File.ReadAllText(versionXml).Replace("1.1.0", version));
@@ -115,7 +116,7 @@ namespace PELDEBEX.Deploy.AutoUpdate.Tests
 
         private void InstallProduct(string version)
         {
-            var installer = Run("mono", Path.Combine(Unpack("Product.zip", version), "PELDEBEX.AuUpd.Cnt.exe") + " -forceinstall");
+            var installer = Run("mono", "\"" + Path.Combine(Unpack("Product.zip", version), "PELDEBEX.AuUpd.Cnt.exe") + "\" -forceinstall");
             installer.WaitForExit();
             Assert.Equal(0, installer.ExitCode);
         }
@@ -127,7 +128,7 @@ namespace PELDEBEX.Deploy.AutoUpdate.Tests
 
         private Process Start(string install, string arguments = "")
         {
-            return Run("mono", Path.Combine(install, "PELDEBEX.AuUpd.Cnt.exe") + " " + arguments);
+            return Run("mono", "\"" + Path.Combine(install, "PELDEBEX.AuUpd.Cnt.exe") + "\" " + arguments);
         }
 
         private Process Serve()
@@ -171,7 +172,7 @@ namespace PELDEBEX.Deploy.AutoUpdate.Tests
 
         private static bool Running(string commandLinePart)
         {
-            var pgrep = Process.Start(new ProcessStartInfo("pgrep", "-f " + commandLinePart) { UseShellExecute = false })!;
+            var pgrep = Process.Start(new ProcessStartInfo("pgrep", "-f \"" + commandLinePart + "\"") { UseShellExecute = false })!;
             pgrep.WaitForExit();
             return pgrep.ExitCode == 0;
         }
