@@ -32,12 +32,17 @@ namespace PELDEBEX.Deploy.AutoUpdate.Tests
         public void StartsAndEndsWhenTheServerIsDown()
         {
             var install = Install("1.0.0");
+            var withoutVersionXml = Install("1.0.0");
+            File.Delete(Path.Combine(withoutVersionXml, "VersionInfo.xml"));
 
             var updater = Start(install);
+            var updaterWithoutVersionXml = Start(withoutVersionXml);
             Assert.Equal("Demo 自動更新", Run("xdotool", "getwindowname " + Window("Demo")).StandardOutput.ReadLine());
 
             Assert.True(updater.WaitForExit(30000));
             Assert.Equal(0, updater.ExitCode);
+            Assert.True(updaterWithoutVersionXml.WaitForExit(30000));
+            Assert.Equal(0, updaterWithoutVersionXml.ExitCode);
             Assert.Contains("<Version>1.0.0</Version>", File.ReadAllText(Path.Combine(install, "VersionInfo.xml")));
             Assert.Empty(Directory.GetFileSystemEntries(_temp));
         }
