@@ -89,7 +89,7 @@ namespace PELDEBEX.Deploy.AutoUpdate
 
         #region Loading
 
-        private void FrmMain_Load(object? o, EventArgs v)
+        private void FrmMain_Load(object? sender, EventArgs e)
         {
             new Thread(Start)
             {
@@ -219,12 +219,12 @@ namespace PELDEBEX.Deploy.AutoUpdate
 
             LogLine(GetProductName() + "は最新版ではない、ダウンロード中...");
 
-            var packageFile = _filesBaseUrl + remoteVersion.ServerAutoUpdatePackage;
+            var packageUrl = _filesBaseUrl + remoteVersion.ServerAutoUpdatePackage;
 
             string packageFileTempFile = null;
             try
             {
-                packageFileTempFile = DownloadFile(packageFile);
+                packageFileTempFile = DownloadFile(packageUrl);
             }
             catch
             {
@@ -255,10 +255,10 @@ namespace PELDEBEX.Deploy.AutoUpdate
 
             using (var p = new Process())
             {
-                var sOutput = Path.Combine(tempFolder, "PELDEBEX.AuUpd.Cnt.exe");
+                var sFile = Path.Combine(tempFolder, "PELDEBEX.AuUpd.Cnt.exe");
                 var sArguments = "-install " + Process.GetCurrentProcess().Id + " \"" + Environment.CurrentDirectory + "\"";
 
-                p.StartInfo = new ProcessStartInfo(sOutput, sArguments);
+                p.StartInfo = new ProcessStartInfo(sFile, sArguments);
                 if (!p.Start())
                 {
                     LogLine(GetProductName() + "の更新インストールが起動失敗しました。");
@@ -446,7 +446,7 @@ namespace PELDEBEX.Deploy.AutoUpdate
 
             LogLine("インストール済みバージョン確認中...");
 
-            var localVersionInfo = GetMachineProductCode();
+            var localVersionInfo = GetMachineProductVersion();
             if (string.IsNullOrWhiteSpace(localVersionInfo))
             {
                 LogLine("致命的なエラー、CPへの報告をお願いします。");
@@ -490,10 +490,10 @@ namespace PELDEBEX.Deploy.AutoUpdate
 
             var url = _filesBaseUrl + packageFile;
 
-            string backageFileTempPath;
+            string packageFileTempPath;
             try
             {
-                backageFileTempPath = DownloadFile(url);
+                packageFileTempPath = DownloadFile(url);
             }
             catch
             {
@@ -511,7 +511,7 @@ namespace PELDEBEX.Deploy.AutoUpdate
                 tempFolder = Disk.GetTempFolder();
                 Directory.CreateDirectory(tempFolder);
                 IZipService service = new ZipService();
-                service.ExtractToDirectory(backageFileTempPath, tempFolder);
+                service.ExtractToDirectory(packageFileTempPath, tempFolder);
             }
             catch
             {
@@ -519,7 +519,7 @@ namespace PELDEBEX.Deploy.AutoUpdate
                 DialogFinish();
             }
 
-            Disk.SafeDelete(backageFileTempPath);
+            Disk.SafeDelete(packageFileTempPath);
 
             LogLine(GetProductName() + "の更新インストールを開始する。");
 
@@ -555,7 +555,7 @@ namespace PELDEBEX.Deploy.AutoUpdate
             DialogFinish();
         }
 
-        private static string GetMachineProductCode()
+        private static string GetMachineProductVersion()
         {
             return RegGetNameFromProductCode(new Guid("{DCE9169D-EF81-46DB-A95E-06F4CF8966F5}"));
         }
