@@ -158,8 +158,7 @@ namespace PELDEBEX.Deploy.AutoUpdate
 
             _currentVersion = XmlDataClass.FromXmlFile<VersionInfo>(VERSION_XML);
 
-            LogLine($"現在のバージョンが{_currentVersion.Major}.{_currentVersion.Minor}.{_currentVersion.Build}")
-                ;
+            LogLine($"現在のバージョンが{_currentVersion.Major}.{_currentVersion.Minor}.{_currentVersion.Build}");
         }
 
         /// <summary>
@@ -353,14 +352,13 @@ namespace PELDEBEX.Deploy.AutoUpdate
         private bool WaitProcess(int pId)
         {
             Process process;
+            const int timeout = 60000;
 
             // Get process by ID.
 
             try
             {
                 process = Process.GetProcessById(pId);
-
-                const int timeout = 60000;
 
                 // And wait for process exited.
 
@@ -384,7 +382,7 @@ namespace PELDEBEX.Deploy.AutoUpdate
 
                 process.Kill();
 
-                if (SpinWait.SpinUntil(() => process.HasExited, 60000))
+                if (SpinWait.SpinUntil(() => process.HasExited, timeout))
                 {
                     // Killed.
                     return true;
@@ -418,8 +416,7 @@ namespace PELDEBEX.Deploy.AutoUpdate
         /// </summary>
         private void DialogFinish()
         {
-            var duration = 10000;
-            Thread.Sleep(duration);
+            Thread.Sleep(10000);
             Environment.Exit(Environment.ExitCode);
         }
 
